@@ -132,10 +132,14 @@ public class Item
     public PrefabRef prefab;
 }
 
+// Loads its prefab when first asked for it, so an item's prefab is not loaded before then.
 public class PrefabRef
 {
-    public GameObject Prefab;
-    public bool IsValid() => Prefab != null;
+    readonly Func<GameObject> _load;
+    GameObject _prefab;
+    public PrefabRef(Func<GameObject> load) { _load = load; }
+    public bool IsValid() => _load != null;
+    public GameObject Prefab => _prefab ?? (_prefab = _load());
 }
 
 public class ParticleScriptExplosion : MonoBehaviour
