@@ -42,6 +42,9 @@ namespace LoudMouthTests
             level.Run(0.3f);
             Assert.Equal("MIC -9 dB  (blow out at -10)  [mic: default]", level.Meter);
             Assert.Equal(0.35f, GUI.drawn.Last(d => d.text != null).color.g, 3);
+
+            new Level("[Loudness]", "ShowMeter = false").Run(0.1f);
+            Assert.Empty(GUI.drawn);
         }
 
         [Fact]

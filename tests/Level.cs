@@ -40,6 +40,7 @@ namespace LoudMouthTests
             SemiFunc.multiplayer = SemiFunc.masterClient = PhotonNetwork.InRoom = false;
             SemiFunc.investigated.Clear();
             PhotonNetwork.raised.Clear();
+            foreach (string device in Microphone.devices) Microphone.End(device);
             Microphone.plugged.Clear();
             Microphone.plugged.Add(("Test Mic", t => Amp * (float)Math.Sin(2d * Math.PI * 441d * t)));
             MenuSliderMicrophone.microphonePreviewOwner = null;
@@ -100,7 +101,11 @@ namespace LoudMouthTests
 
         internal static PlayerAvatar AddAvatar(int actor, Vector3 at)
         {
-            GameObject go = Box("Player " + actor, at + new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.6f));
+            GameObject go = new GameObject("Player " + actor);
+            go.transform.position = at;
+            Collider body = go.AddComponent<Collider>();
+            body.center = new Vector3(0f, 0.9f, 0f);
+            body.size = new Vector3(0.6f, 1.8f, 0.6f);
             PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
             avatar.playerHealth = go.AddComponent<PlayerHealth>();
             avatar.tumble = go.AddComponent<PlayerTumble>();
