@@ -97,6 +97,10 @@ namespace LoudMouthTests
             Assert.Equal(1, level.Count("selected microphone 'Gone' is not in Unity's device list (Test Mic | USB Headset Pro | USB Headset), using the default one"));
             Assert.Contains("capturing microphone 'default' (game setting: 'Gone'", level.Log);
             Assert.True(Microphone.IsRecording("Test Mic"));
+            DataDirector.instance.micDevice = "Gone Too";
+            level.Run(3.1f);
+            Assert.Contains("capturing microphone 'default' (game setting: 'Gone Too'", level.Log);
+            Assert.Equal(1, level.Count("is not in Unity's device list"));
         }
 
         [Fact]
@@ -145,6 +149,7 @@ namespace LoudMouthTests
             Level.Box("Controller", new Vector3(0f, 0.8f, 0f), new Vector3(0.2f, 0.2f, 0.2f)).AddComponent<PlayerController>();
             Level.Box("Other Player", new Vector3(0f, 1.4f, 0f), new Vector3(0.1f, 0.1f, 0.1f)).AddComponent<PlayerAvatar>();
             Level.Box("Step", new Vector3(0f, 0.15f, 0f), new Vector3(0.5f, 0.3f, 0.5f));
+            Level.Box("Rug", new Vector3(0f, 0.05f, 0f), new Vector3(1f, 0.1f, 1f));
             level.Shout();
             Level.Near(new Vector3(0f, 0.3f, 0f), SemiFunc.investigated.Single().position);
         }
