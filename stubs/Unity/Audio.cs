@@ -82,7 +82,7 @@ namespace UnityEngine
         public static string[] devices => plugged.Select(p => p.name).ToArray();
 
         static string Resolve(string deviceName) =>
-            string.IsNullOrEmpty(deviceName) ? plugged.Select(p => p.name).FirstOrDefault() : deviceName;
+            string.IsNullOrEmpty(deviceName) ? plugged.Select(p => p.name).FirstOrDefault() ?? "" : deviceName;
 
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
@@ -99,16 +99,16 @@ namespace UnityEngine
 
         public static int GetPosition(string deviceName)
         {
-            if (!Recordings.TryGetValue(Resolve(deviceName) ?? "", out Recording r)) return 0;
+            if (!Recordings.TryGetValue(Resolve(deviceName), out Recording r)) return 0;
             r.Fill();
             return (int)(r.written % r.clip.data.Length);
         }
 
-        public static bool IsRecording(string deviceName) => Recordings.ContainsKey(Resolve(deviceName) ?? "");
+        public static bool IsRecording(string deviceName) => Recordings.ContainsKey(Resolve(deviceName));
 
         public static void End(string deviceName)
         {
-            if (Recordings.Remove(Resolve(deviceName) ?? "")) Console.WriteLine($"[Microphone] stopped '{Resolve(deviceName)}'");
+            if (Recordings.Remove(Resolve(deviceName))) Console.WriteLine($"[Microphone] stopped '{Resolve(deviceName)}'");
         }
     }
 }
