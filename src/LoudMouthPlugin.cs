@@ -428,11 +428,11 @@ namespace LoudMouthMod
             Camera cam = SemiFunc.MainCamera();
             Vector3 camPos = CamPos();
             // yaw only
-            Vector3 back = cam != null ? cam.transform.forward : me.transform.forward;
+            Vector3 back = -(cam != null ? cam.transform.forward : me.transform.forward);
             back.y = 0f;
-            // Looking straight up or down leaves almost no horizontal part, so the avatar's facing
-            // is used instead before normalising.
-            if (back.sqrMagnitude < 0.001f) back = me.transform.forward;
+            // Looking straight up or down leaves almost no horizontal part, so the reverse of the
+            // avatar's facing is used instead before normalising.
+            if (back.sqrMagnitude < 0.001f) back = -me.transform.forward;
             back.Normalize();
             Vector3 forward = -back;
 

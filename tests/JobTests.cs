@@ -99,7 +99,7 @@ namespace LoudMouthTests
             Assert.Equal(70, level.Avatar.playerHealth.health);
             Assert.Equal(3.5f, level.Avatar.playerHealth.invincibleTimer);
             Assert.True(level.Avatar.tumble.isTumbling);
-            Level.Near(new Vector3(0f, 14f, 4.9f), level.Avatar.tumble.force);
+            Level.Near(new Vector3(0f, 14f, -4.9f), level.Avatar.tumble.force);
             level.Run(2.5f);
             Assert.False(level.Avatar.tumble.isTumbling);
         }

@@ -159,16 +159,26 @@ namespace LoudMouthTests
         {
             Level level = new Level();
             UnityEngine.Object.Destroy(Resources.FindObjectsOfTypeAll<Collider>().First(c => c.name == "Floor").gameObject);
-            Level.Box("Small Floor", new Vector3(0f, -0.5f, 2f), new Vector3(2f, 1f, 4f));
+            Level.Box("Small Floor", new Vector3(0f, -0.5f, -2f), new Vector3(2f, 1f, 4f));
             level.Shout();
             Level.Near(Vector3.zero, SemiFunc.investigated.Single().position);
             Assert.InRange(Level.Splats.Length, 10, 59);
-            Assert.All(Level.Splats, s => Assert.True(Math.Abs(s.transform.position.x) <= 1f && s.transform.position.z >= 0f));
+            Assert.All(Level.Splats, s => Assert.True(Math.Abs(s.transform.position.x) <= 1f && s.transform.position.z <= 0f));
 
             level.Camera.transform.position = new Vector3(10f, 1.6f, 10f);
             level.Run(7f);
             level.Shout();
             Level.Near(new Vector3(10f, 0.4f, 10f), SemiFunc.investigated.Last().position);
+
+            // Looking straight down, the spray goes behind the avatar's facing.
+            level = new Level();
+            UnityEngine.Object.Destroy(Resources.FindObjectsOfTypeAll<Collider>().First(c => c.name == "Floor").gameObject);
+            Level.Box("Small Floor", new Vector3(-2f, -0.5f, 0f), new Vector3(4f, 1f, 2f));
+            level.Camera.transform.rotation = Quaternion.AngleAxis(90f, new Vector3(1f, 0f, 0f));
+            level.Avatar.transform.rotation = Quaternion.AngleAxis(90f, Vector3.up);
+            level.Shout();
+            Assert.InRange(Level.Splats.Length, 10, 59);
+            Assert.All(Level.Splats, s => Assert.True(s.transform.position.x <= 0f && Math.Abs(s.transform.position.z) <= 1f));
         }
 
         [Fact]
