@@ -754,11 +754,11 @@ namespace LoudMouthMod
                 // Unity's null check also catches a splat object destroyed elsewhere, such as one
                 // destroyed with its scene; its entry is simply dropped.
                 if (d.go == null) { Decals.RemoveAt(i); continue; }
-                float a = Time.time - d.born;
+                float age = Time.time - d.born;
                 // Not visible yet: the splat is still waiting out its spray delay.
-                if (a < 0f) continue;
+                if (age < 0f) continue;
 
-                if (a >= d.life)
+                if (age >= d.life)
                 {
                     Destroy(d.go); // only ever one splat, made by this mod
                     Decals.RemoveAt(i);
@@ -767,10 +767,10 @@ namespace LoudMouthMod
                 if (!d.sr.enabled) d.sr.enabled = true; // stays hidden until its delay has passed
                 // Snaps in but fades over the last couple of seconds, rather than vanishing between
                 // two frames
-                float age = Mathf.Clamp01(a / 0.08f) * Mathf.Clamp01((d.life - a) / 2.5f);
+                float fade = Mathf.Clamp01(age / 0.08f) * Mathf.Clamp01((d.life - age) / 2.5f);
                 // With a life of 20 s, opacity is half 0.04 s in and full at 0.08 s, starts fading
                 // at 17.5 s, is half at 18.75 s and is removed at 20 s.
-                d.sr.color = new Color(1f, 1f, 1f, d.alpha * age);
+                d.sr.color = new Color(1f, 1f, 1f, d.alpha * fade);
             }
         }
 
