@@ -434,7 +434,6 @@ namespace LoudMouthMod
             // avatar's facing is used instead before normalising.
             if (back.sqrMagnitude < 0.001f) back = -me.transform.forward;
             back.Normalize();
-            Vector3 forward = -back;
 
             // The default spill point is 1.2 m below the camera; a floor hit within 4 m below the
             // camera replaces it.
