@@ -68,7 +68,7 @@ namespace LoudMouthMod
         /// Filled asynchronously by LoadClip. A slot stays null when its file is missing or fails
         /// to load, and both PickClip and OnSpill skip null slots.
         /// </summary>
-        private static readonly AudioClip[] Clips = new AudioClip[3];
+        private static readonly AudioClip[] Clips = new AudioClip[ClipFiles.Length];
 
         /// <summary>
         /// Time.time before which no new blow-out may fire; only Trigger moves it forward.
