@@ -83,9 +83,9 @@ namespace LoudMouthMod
                 return false;
             }
             int cc = Mathf.Max(1, _clip.channels);
-            // A window is frequency / LoopSeconds samples per channel: at 44100 Hz that is 4410
+            // A window is a tenth of the frequency in samples per channel: at 44100 Hz that is 4410
             // samples, a tenth of a second, with 256 as a floor.
-            int window = Mathf.Max(256, _clip.frequency / LoopSeconds);
+            int window = Mathf.Max(256, _clip.frequency / 10);
             int pos = Microphone.GetPosition(_dev);
             if (pos < 0) { Status = "waiting for the microphone to start"; return false; }
             int start = pos - window;           // may be negative near the start; then nothing gets read yet, try again next frame
