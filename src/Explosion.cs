@@ -103,7 +103,7 @@ internal static class Explosion
         catch (Exception e)
         {
             LoudMouthPlugin.Log.LogError("[LoudMouth] explosion Spawn failed: " + e);
-            _source = null; // re-pick on the next throw
+            _source = null; // re-pick on the next call
             return false;
         }
     }

@@ -97,7 +97,7 @@ namespace LoudMouthMod
         /// </summary>
         private GUIStyle _style;
 
-        // opacity splats ------------------------------------------------------
+        // oil splats ----------------------------------------------------------
         //
         // Each blob is a flat sprite laid on the surface it hit.
         private const int MaxDecals = 450;
@@ -590,7 +590,7 @@ namespace LoudMouthMod
                 OnSpill(N(d[0]), new Vector3(F(d[1]), F(d[2]), F(d[3])), new Vector3(F(d[4]), F(d[5]), F(d[6])), N(d[7]), N(d[8]), d.Length > 9 && Convert.ToBoolean(d[9]));
         }
 
-        // -- opacity splats -------------------------------------------------
+        // -- oil splats -----------------------------------------------------
         //
         // Procedural blobs, generated once at load: a central disc with irregular lobes round it (so no
         // two are the same shape), a soft edge, and a small highlight. Drawn as one flat quad each.
